@@ -41,12 +41,23 @@ namespace PelleRo.Tests
         /// </summary>
         public static String Pdf(String Path, IEnumerable<Tuple<double, double, int, String>> Pages, String MarkerFont = "Times-Roman")
         {
-            List<String> objects = new List<String> { "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>", "<< /Type /Font /Subtype /Type1 /BaseFont /Courier >>", "<< /Type /Font /Subtype /Type1 /BaseFont /" + MarkerFont + " >>", null };
+            return Pdf(Path, Pages, "<< /Type /Font /Subtype /Type1 /BaseFont /" + MarkerFont + " >>", new String[0]);
+        }
+
+        /// <summary>
+        /// As above with object 3 (font F3) given whole, and Extra objects from number 5 on; the
+        /// fonts among them are F4, F5 and so on.
+        /// </summary>
+        public static String Pdf(String Path, IEnumerable<Tuple<double, double, int, String>> Pages, String Font3, params String[] Extra)
+        {
+            List<String> objects = new List<String> { "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>", "<< /Type /Font /Subtype /Type1 /BaseFont /Courier >>", Font3, null };
+            objects.AddRange(Extra);
+            String fonts = "/F1 1 0 R /F2 2 0 R /F3 3 0 R" + String.Concat(Extra.Select((o, i) => o.StartsWith("<< /Type /Font") ? " /F" + (4 + Extra.Take(i).Count(e => e.StartsWith("<< /Type /Font"))) + " " + (5 + i) + " 0 R" : ""));
             List<int> kids = new List<int>();
             foreach (Tuple<double, double, int, String> p in Pages)
             {
                 objects.Add("<< /Length " + p.Item4.Length + " >>\nstream\n" + p.Item4 + "\nendstream");
-                objects.Add(FormattableString.Invariant($"<< /Type /Page /Parent 4 0 R /MediaBox [0 0 {p.Item1} {p.Item2}] /Rotate {p.Item3} /Resources << /Font << /F1 1 0 R /F2 2 0 R /F3 3 0 R >> >> /Contents {objects.Count} 0 R >>"));
+                objects.Add(FormattableString.Invariant($"<< /Type /Page /Parent 4 0 R /MediaBox [0 0 {p.Item1} {p.Item2}] /Rotate {p.Item3} /Resources << /Font << {fonts} >> >> /Contents {objects.Count} 0 R >>"));
                 kids.Add(objects.Count);
             }
             objects[3] = "<< /Type /Pages /Kids [" + String.Join(" ", kids.Select(k => k + " 0 R")) + "] /Count " + kids.Count + " >>";
