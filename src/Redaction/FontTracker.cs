@@ -93,10 +93,20 @@ namespace PelleRo.Redaction
             {
                 fonts.Elements.Remove(name);
             }
-            for (int i = content.Count - 1; i >= 0; i--)
+            // The operators that select a purged font go, and so do the text operators under it,
+            // which draw no glyph any more.
+            List<int> removed = new List<int>();
+            font = null;
+            for (int i = 0; i < content.Count; i++)
             {
                 COperator op = content[i] as COperator;
-                if (op != null && op.Name == "Tf" && purged.Contains(((CName)op.Operands[0]).Name)) content.RemoveAt(i);
+                if (op == null) continue;
+                if (op.Name == "Tf") font = ((CName)op.Operands[0]).Name;
+                if (purged.Contains(font) && (op.Name == "Tf" || op.Name == "Tj" || op.Name == "TJ" || op.Name == "'" || op.Name == "\"")) removed.Add(i);
+            }
+            for (int i = removed.Count - 1; i >= 0; i--)
+            {
+                content.RemoveAt(removed[i]);
             }
             FineRedaction.WriteContent(Owner, content);
         }

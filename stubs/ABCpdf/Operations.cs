@@ -118,7 +118,7 @@ namespace WebSupergoo.ABCpdf12.Operations
         {
             chars = new List<TextFragment>();
             System.Text.StringBuilder text = new System.Text.StringBuilder();
-            using (UglyToad.PdfPig.PdfDocument pig = UglyToad.PdfPig.PdfDocument.Open(doc.Bytes()))
+            using (UglyToad.PdfPig.PdfDocument pig = UglyToad.PdfPig.PdfDocument.Open(Unrotated()))
             {
                 foreach (int number in PageContents.Pages)
                 {
@@ -147,6 +147,20 @@ namespace WebSupergoo.ABCpdf12.Operations
                 }
             }
             return text.ToString();
+        }
+
+        /// <summary>
+        /// The document's bytes with no page rotation, so that PdfPig places the glyphs in the
+        /// page's own coordinates; the document keeps its rotation.
+        /// </summary>
+        byte[] Unrotated()
+        {
+            int[] rotations = doc.Pdf.Pages.Cast<PdfPage>().Select(p => p.Elements.GetInteger("/Rotate")).ToArray();
+            foreach (PdfPage page in doc.Pdf.Pages) page.Elements.Remove("/Rotate");
+            byte[] data = doc.Bytes();
+            for (int i = 0; i < rotations.Length; i++)
+                if (rotations[i] != 0) doc.Pdf.Pages[i].Elements.SetInteger("/Rotate", rotations[i]);
+            return data;
         }
 
         String Gap(Letter Previous, Letter Letter)
