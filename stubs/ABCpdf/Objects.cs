@@ -169,9 +169,10 @@ namespace WebSupergoo.ABCpdf12.Objects
             if (Producer == null || Written == Producer) return Data;
             Encoding latin = Encoding.GetEncoding(28591);
             String text = latin.GetString(Data);
-            foreach (String form in new[] { "(" + Escape(Written) + ")", "(" + Written + ")", ">" + Written + "<" })
+            const String tag = "</pdf:Producer>";
+            foreach (String form in new[] { "(" + Escape(Written) + ")", "(" + Written + ")", ">" + Written + tag })
             {
-                String wanted = form[0] == '(' ? "(" + Escape(Producer) + ")" : ">" + Producer + "<";
+                String wanted = form[0] == '(' ? "(" + Escape(Producer) + ")" : ">" + Producer + tag;
                 if (wanted.Length <= form.Length) text = text.Replace(form, wanted + new String(' ', form.Length - wanted.Length));
             }
             return latin.GetBytes(text);

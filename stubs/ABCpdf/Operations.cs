@@ -313,7 +313,8 @@ namespace WebSupergoo.ABCpdf12.Operations
     public enum PdfConformance { None = 0, PdfA1b = 1, PdfA2b = 2, PdfA3b = 3, PdfA2u = 4, PdfA3u = 5 }
 
     /// <summary>
-    /// Saves the document as PDF/A through Ghostscript's pdfwrite (-dPDFA).
+    /// Saves the document as PDF/A through Ghostscript's pdfwrite (-dPDFA), which writes level B;
+    /// the U levels are declared in its XMP, and the Producer that was set is put back.
     /// </summary>
     public class PdfConformityOperation : IDisposable
     {
@@ -327,7 +328,13 @@ namespace WebSupergoo.ABCpdf12.Operations
             try
             {
                 Doc.Save(input);
-                File.WriteAllBytes(Path, Tool.Convert(input, "gs", "-q -dNOPAUSE -dBATCH -dSAFER -dPDFA=" + part + " -dPDFACompatibilityPolicy=1 -sColorConversionStrategy=RGB -sDEVICE=pdfwrite -o \"{1}\" \"{0}\""));
+                byte[] data = Tool.Convert(input, "gs", "-q -dNOPAUSE -dBATCH -dSAFER -dPDFA=" + part + " -dPDFACompatibilityPolicy=1 -sColorConversionStrategy=RGB -sDEVICE=pdfwrite -o \"{1}\" \"{0}\"");
+                System.Text.Encoding latin = System.Text.Encoding.GetEncoding(28591);
+                String text = latin.GetString(data);
+                if (part != (int)Conformance) text = text.Replace("pdfaid:conformance='B'", "pdfaid:conformance='U'");
+                System.Text.RegularExpressions.Match producer = System.Text.RegularExpressions.Regex.Match(text, @"/Producer ?\(([^)]*)\)");
+                data = latin.GetBytes(text);
+                File.WriteAllBytes(Path, producer.Success ? Doc.ObjectSoup.Catalog.Restamp(data, producer.Groups[1].Value) : data);
             }
             finally
             {

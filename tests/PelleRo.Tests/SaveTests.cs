@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace PelleRo.Tests
+{
+    public class SaveTests
+    {
+        static String TwoPages()
+        {
+            return Files.Numbered(Files.Temp("two.pdf"), 2);
+        }
+
+        static String Saved(String MetaData = "", String Password = "", int PDFType = 0, int Flags = 0)
+        {
+            String dest = Files.Temp("saved.pdf");
+            Assert.Equal(2, ExportTests.Export(TwoPages(), dest, MetaData: MetaData, Password: Password, PDFType: PDFType, Flags: Flags));
+            return dest;
+        }
+
+        static String Encryption(String Pdf, String Password)
+        {
+            return Files.Run("qpdf", "--show-encryption --password=" + Password + " \"" + Pdf + "\"");
+        }
+
+        [Fact]
+        public void PasswordTextEncryptsWithAESAndThePermissions()
+        {
+            String aes128 = Saved(Password: "AES128\tuser\towner\t0\t1\t0");
+            Assert.Contains("stream encryption method: AESv2", Encryption(aes128, "user"));
+            Assert.Contains("Supplied password is owner password", Encryption(aes128, "owner"));
+            Assert.Contains("print high resolution: allowed", Encryption(aes128, "user"));
+            Assert.Contains("extract for any purpose: allowed", Encryption(aes128, "user"));
+            Assert.Contains("modify other: not allowed", Encryption(aes128, "user"));
+
+            String aes256 = Saved(Password: "AES256\tuser\towner\t1\t0\t0");
+            Assert.Contains("stream encryption method: AESv3", Encryption(aes256, "user"));
+            Assert.Contains("print high resolution: not allowed", Encryption(aes256, "user"));
+
+            String plain = Saved(MetaData: "T\tS\tA\tK\tC\tP", Password: "AES128\tuser", PDFType: 2, Flags: 2);
+            Assert.Contains("File is not encrypted", Encryption(plain, ""));
+            Assert.DoesNotContain("pdfaid", Files.Run("pdfinfo", "-meta \"" + plain + "\""));
+        }
+
+        [Fact]
+        public void MetadataGoesIntoTheXmpAndTheInfoAsTheFlagsSay()
+        {
+            const String meta = "Title\tSubject\tAuthor\tKeywords\tCreator\tProducer";
+            String all = Saved(meta, Flags: 2 | 4 | 8 | 16);
+            String info = Files.Run("pdfinfo", "\"" + all + "\""), xmp = Files.Run("pdfinfo", "-meta \"" + all + "\"");
+            foreach (String key in new[] { "Title", "Subject", "Author", "Keywords", "Creator", "Producer" })
+            {
+                Assert.Matches("(?m)^" + key + ": +" + key + "$", info);
+                Assert.Contains(">" + key + "<", xmp);
+            }
+            Assert.Matches("(?m)^CreationDate: +\\S", info);
+            Assert.Contains("xmp:ModifyDate>", xmp);
+
+            String untitled = Files.Run("pdfinfo", "\"" + Saved(meta, Flags: 2 | 4 | 16) + "\"");
+            Assert.DoesNotMatch("(?m)^Title: +Title", untitled);
+            Assert.Matches("(?m)^Author: +Author$", untitled);
+            Assert.DoesNotMatch("(?m)^Author: +Author", Files.Run("pdfinfo", "\"" + Saved(meta, Flags: 2 | 4 | 8) + "\""));
+            Assert.DoesNotContain("Keywords", Files.Run("pdfinfo", "\"" + Saved(meta, Flags: 4 | 8 | 16) + "\""));
+            Assert.DoesNotContain("Keywords", Files.Run("pdfinfo", "\"" + Saved("Title\tSubject", Flags: 2 | 4 | 8 | 16) + "\""));
+        }
+
+        [Fact]
+        public void OpenModeFlagsSetTheCatalog()
+        {
+            foreach (Tuple<int, String> mode in new[] { Tuple.Create(256, "/FitH null"), Tuple.Create(512, "/Fit"), Tuple.Create(1024, "/XYZ null null 1") })
+            {
+                String pdf = File.ReadAllText(Saved(Flags: mode.Item1), System.Text.Encoding.GetEncoding(28591));
+                Match action = Regex.Match(pdf, @"/OpenAction\s*\[\s*(\d+) 0 R\s*(.*?)\s*\]");
+                Assert.Equal(Regex.Match(pdf, @"/Kids\s*\[\s*(\d+) 0 R").Groups[1].Value, action.Groups[1].Value);
+                Assert.Equal(mode.Item2, Regex.Replace(action.Groups[2].Value, @"\s+", " "));
+                Assert.Equal(mode.Item1 == 512, pdf.Contains("/PageLayout/SinglePage") || pdf.Contains("/PageLayout /SinglePage"));
+            }
+            Assert.Matches("/PageMode ?/UseThumbs", File.ReadAllText(Saved(Flags: 2048)));
+        }
+
+        [Fact]
+        public void PDFTypeWritesThePDFALevelAndKeepsTheMetadata()
+        {
+            String[] levels = { "part='1' pdfaid:conformance='B'", "part='2' pdfaid:conformance='B'", "part='3' pdfaid:conformance='B'", "part='2' pdfaid:conformance='U'", "part='3' pdfaid:conformance='U'" };
+            for (int type = 1; type <= 5; type++)
+            {
+                String pdf = Saved("Title\tSubject\tAuthor\tKeywords\tCreator\tProducer", PDFType: type, Flags: 2 | 4 | 8 | 16);
+                Assert.Contains("pdfaid:" + levels[type - 1], Files.Run("pdfinfo", "-meta \"" + pdf + "\""));
+                String info = Files.Run("pdfinfo", "\"" + pdf + "\"");
+                Assert.Matches("(?m)^Title: +Title$", info);
+                Assert.Matches("(?m)^Producer: +Producer$", info);
+            }
+            // No conformance is named: the conformance save throws and the plain save is used.
+            Assert.DoesNotContain("pdfaid", Files.Run("pdfinfo", "-meta \"" + Saved(PDFType: 6) + "\""));
+        }
+    }
+}
