@@ -211,9 +211,13 @@ namespace WebSupergoo.ABCpdf12
                 byte[] row = bilevel ? BitRow(y, Threshold) : Row(y);
                 strip.Write(row, 0, row.Length);
             }
-            ushort[,] entries = { { 256, 4, 0 }, { 257, 4, 0 }, { 258, 3, 0 }, { 259, 3, 1 }, { 262, 3, 0 }, { 273, 4, 0 }, { 278, 4, 0 }, { 279, 4, 0 }, { 282, 5, 0 }, { 283, 5, 0 }, { 296, 3, 2 } };
+            // Tags with their types (3 short, 4 long, 5 rational) and values: width, height, bits,
+            // no compression, photometric, strip offset, rows per strip, strip bytes, x and y
+            // resolution, and inches.
+            ushort[] tags = { 256, 257, 258, 259, 262, 273, 278, 279, 282, 283, 296 };
+            ushort[] types = { 4, 4, 3, 3, 3, 4, 4, 4, 5, 5, 3 };
             uint[] values = { (uint)Width, (uint)Height, bilevel ? 1u : 8u, 1, bilevel ? 0u : 1u, 0, (uint)Height, (uint)strip.Length, 0, 0, 2 };
-            int count = entries.GetLength(0);
+            int count = tags.Length;
             uint rational = (uint)(8 + 2 + count * 12 + 4);
             values[5] = rational + 8;
             values[8] = rational;
@@ -225,10 +229,10 @@ namespace WebSupergoo.ABCpdf12
             w.Write((ushort)count);
             for (int i = 0; i < count; i++)
             {
-                w.Write(entries[i, 0]);
-                w.Write(entries[i, 1]);
+                w.Write(tags[i]);
+                w.Write(types[i]);
                 w.Write(1u);
-                if (entries[i, 1] == 3) { w.Write((ushort)values[i]); w.Write((ushort)0); } else w.Write(values[i]);
+                if (types[i] == 3) { w.Write((ushort)values[i]); w.Write((ushort)0); } else w.Write(values[i]);
             }
             w.Write(0u);
             w.Write((uint)Dpi);
