@@ -23,7 +23,8 @@ namespace PelleRo.ImageProc
             var graphics = Graphics.FromImage(tmp);
             graphics.DrawImage(source, rect, 0, 0, source.Width, source.Height, GraphicsUnit.Pixel);
             graphics.Dispose();
-            tmp.SetResolution(source.HorizontalResolution, source.VerticalResolution);
+            if (source.HorizontalResolution > 0 && source.VerticalResolution > 0)
+                tmp.SetResolution(source.HorizontalResolution, source.VerticalResolution);
 
             var data = tmp.LockBits(rect, ImageLockMode.ReadWrite, tmp.PixelFormat);
             // This uses Format32bppArgb, which has 4 bytes per pixel and no row padding, so the

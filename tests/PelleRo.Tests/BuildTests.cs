@@ -59,22 +59,27 @@ namespace PelleRo.Tests
             MemoryStream jpeg = new MemoryStream();
             picture.Save(jpeg, ImageFormat.Jpeg);
             byte[] data = jpeg.ToArray();
-            // Mono writes no resolution into the JFIF header; a camera or scanner writes 96 dpi.
-            data[13] = 1;
-            data[15] = 96;
-            data[17] = 96;
+            // Mono writes no resolution into the JFIF header (units 0, density 1:1); a camera or
+            // scanner writes 96 dpi.
+            byte[] dpi = (byte[])data.Clone();
+            dpi[13] = 1;
+            dpi[15] = 96;
+            dpi[17] = 96;
             byte[] garbage = { 1, 2, 3, 4, 5, 6 };
 
-            fixed (byte* p = data, q = garbage)
+            fixed (byte* p = data, r = dpi, q = garbage)
             {
                 using (Bitmap plain = Image.FromHbitmap(PelleRo.Main.GetJpegBitmapFromMemory(p, data.Length, false)))
                 {
                     Assert.Equal(new Size(40, 30), plain.Size);
                 }
-                using (Bitmap alpha = Image.FromHbitmap(PelleRo.Main.GetJpegBitmapFromMemory(p, data.Length, true)))
+                foreach (IntPtr bits in new[] { PelleRo.Main.GetJpegBitmapFromMemory(r, dpi.Length, true), PelleRo.Main.GetJpegBitmapFromMemory(p, data.Length, true) })
                 {
-                    Assert.Equal(0, alpha.GetPixel(5, 15).A);
-                    Assert.Equal(255, alpha.GetPixel(35, 15).A);
+                    using (Bitmap alpha = Image.FromHbitmap(bits))
+                    {
+                        Assert.Equal(0, alpha.GetPixel(5, 15).A);
+                        Assert.Equal(255, alpha.GetPixel(35, 15).A);
+                    }
                 }
                 Assert.Equal(IntPtr.Zero, PelleRo.Main.GetJpegBitmapFromMemory(q, garbage.Length, false));
             }
