@@ -193,12 +193,25 @@ namespace WebSupergoo.ABCpdf12
         public void Save(String Path)
         {
             byte[] plain = Bytes();
-            if (encryption != null) encryption.Apply(Pdf);
             ObjectSoup.Catalog.Apply();
-            PdfDocument saved = Pdf;
             MemoryStream ms = new MemoryStream();
-            saved.Save(ms, false);
-            File.WriteAllBytes(Path, ObjectSoup.Catalog.Restamp(ms.ToArray(), saved.Info.Producer));
+            Pdf.Save(ms, false);
+            byte[] data = ObjectSoup.Catalog.Restamp(ms.ToArray(), Pdf.Info.Producer);
+            String arguments = encryption == null ? null : encryption.Arguments();
+            if (arguments != null)
+            {
+                String input = System.IO.Path.GetTempFileName();
+                try
+                {
+                    File.WriteAllBytes(input, data);
+                    data = Tool.Convert(input, "qpdf", "\"{0}\" " + arguments + " \"{1}\"");
+                }
+                finally
+                {
+                    File.Delete(input);
+                }
+            }
+            File.WriteAllBytes(Path, data);
             Pdf = Open(plain, PdfDocumentOpenMode.Modify);
         }
 

@@ -1,7 +1,5 @@
-// Stand-in for ABCpdf 12's encryption settings, handed to PDFsharp's standard security handler.
+// Stand-in for ABCpdf 12's encryption settings, handed to qpdf, which encrypts the saved file.
 using System;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.Security;
 
 namespace WebSupergoo.ABCpdf12
 {
@@ -23,24 +21,20 @@ namespace WebSupergoo.ABCpdf12
             method = Method;
         }
 
-        internal void Apply(PdfDocument Pdf)
+        /// <summary>
+        /// The arguments with which qpdf encrypts a saved file; null when nothing is to be encrypted.
+        /// </summary>
+        internal String Arguments()
         {
-            PdfSecuritySettings s = Pdf.SecuritySettings;
-            if (Type == 0 || method == CryptMethodType.Identity)
-            {
-                Pdf.SecurityHandler.SetEncryptionToNoneAndResetPasswords();
-                return;
-            }
-            s.UserPassword = Password;
-            s.OwnerPassword = OwnerPassword;
-            s.PermitPrint = CanPrint;
-            s.PermitFullQualityPrint = CanPrintHi;
-            s.PermitAssembleDocument = CanAssemble;
-            s.PermitModifyDocument = CanChange;
-            s.PermitAnnotations = CanEdit;
-            s.PermitFormsFill = CanFillForms;
-            s.PermitExtractContent = CanCopy && CanExtract;
-            if (Type == 4) Pdf.SecurityHandler.SetEncryptionToV4UsingAES(false); else Pdf.SecurityHandler.SetEncryptionToV5(false);
+            if (Type == 0 || method == CryptMethodType.Identity) return null;
+            return String.Format("--encrypt \"{0}\" \"{1}\" {2} --print={3} --assemble={4} --modify-other={5} --annotate={6} --form={7} --extract={8} --",
+                Password, OwnerPassword, Type == 4 ? "128 --use-aes=y" : "256", CanPrint ? (CanPrintHi ? "full" : "low") : "none",
+                Yes(CanAssemble), Yes(CanChange), Yes(CanEdit), Yes(CanFillForms), Yes(CanCopy && CanExtract));
+        }
+
+        static String Yes(Boolean Allowed)
+        {
+            return Allowed ? "y" : "n";
         }
     }
 }

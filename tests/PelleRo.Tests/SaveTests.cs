@@ -28,7 +28,9 @@ namespace PelleRo.Tests
         [Fact]
         public void PasswordTextEncryptsWithAESAndThePermissions()
         {
-            String aes128 = Saved(Password: "AES128\tuser\towner\t0\t1\t0");
+            String aes128 = Saved("T\tS\tA\tK\tC\tMy Producer", "AES128\tuser\towner\t0\t1\t0", Flags: 2 | 4);
+            Assert.Matches("(?m)^Producer: +My Producer$", Files.Run("pdfinfo", "-upw user \"" + aes128 + "\""));
+            Assert.Contains(">My Producer<", Files.Run("pdfinfo", "-meta -upw user \"" + aes128 + "\""));
             Assert.Contains("stream encryption method: AESv2", Encryption(aes128, "user"));
             Assert.Contains("Supplied password is owner password", Encryption(aes128, "owner"));
             Assert.Contains("print high resolution: allowed", Encryption(aes128, "user"));
