@@ -161,6 +161,27 @@ namespace WebSupergoo.ABCpdf12.Objects
         }
 
         /// <summary>
+        /// The open action, page layout and page mode as pdfmarks, with which Ghostscript writes
+        /// them into the files it makes. The open action names its page by number.
+        /// </summary>
+        internal String OpenMarks()
+        {
+            PdfDictionary.DictionaryElements catalog = soup.Pdf.Internals.Catalog.Elements;
+            String view = "", marks = "";
+            PdfArray action = catalog["/OpenAction"] as PdfArray;
+            if (action != null && action.Elements.Count > 0)
+            {
+                int page = soup.Pdf.Pages.Cast<PdfPage>().ToList().FindIndex(p => p.Reference.ObjectNumber == action.Elements.GetReference(0).ObjectNumber);
+                view = " /Page " + Math.Max(page + 1, 1) + " /View [ " + String.Join(" ", action.Elements.Skip(1)) + " ]";
+            }
+            String mode = catalog.GetName("/PageMode");
+            if (view != "" || mode != "") marks += "[" + (mode != "" ? " /PageMode " + mode : "") + view + " /DOCVIEW pdfmark\n";
+            String layout = catalog.GetName("/PageLayout");
+            if (layout != "") marks += "[ {Catalog} << /PageLayout " + layout + " >> /PUT pdfmark\n";
+            return marks;
+        }
+
+        /// <summary>
         /// PDFsharp writes its own name into the Producer; this puts back the one that was set, in
         /// the Info dictionary and the XMP, padded with spaces so that no offset moves.
         /// </summary>

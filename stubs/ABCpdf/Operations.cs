@@ -324,11 +324,12 @@ namespace WebSupergoo.ABCpdf12.Operations
         {
             if (Conformance == PdfConformance.None) throw new InvalidOperationException("No conformance is set.");
             int part = Conformance == PdfConformance.PdfA2u ? 2 : Conformance == PdfConformance.PdfA3u ? 3 : (int)Conformance;
-            String input = System.IO.Path.GetTempFileName();
+            String input = System.IO.Path.GetTempFileName(), marks = System.IO.Path.GetTempFileName();
             try
             {
                 Doc.Save(input);
-                byte[] data = Tool.Convert(input, "gs", "-q -dNOPAUSE -dBATCH -dSAFER -dPDFA=" + part + " -dPDFACompatibilityPolicy=1 -sColorConversionStrategy=RGB -sDEVICE=pdfwrite -o \"{1}\" \"{0}\"");
+                File.WriteAllText(marks, Doc.ObjectSoup.Catalog.OpenMarks());
+                byte[] data = Tool.Convert(input, "gs", "-q -dNOPAUSE -dBATCH -dSAFER -dPDFA=" + part + " -dPDFACompatibilityPolicy=1 -sColorConversionStrategy=RGB -sDEVICE=pdfwrite -o \"{1}\" \"{0}\" \"" + marks + "\"");
                 System.Text.Encoding latin = System.Text.Encoding.GetEncoding(28591);
                 String text = latin.GetString(data);
                 if (part != (int)Conformance) text = text.Replace("pdfaid:conformance='B'", "pdfaid:conformance='U'");
@@ -339,6 +340,7 @@ namespace WebSupergoo.ABCpdf12.Operations
             finally
             {
                 File.Delete(input);
+                File.Delete(marks);
             }
         }
 

@@ -69,17 +69,17 @@ namespace PelleRo.Tests
         }
 
         [Fact]
-        public void OpenModeFlagsSetTheCatalog()
+        public void OpenModeFlagsSetTheCatalogInBothSavePaths()
         {
-            foreach (Tuple<int, String> mode in new[] { Tuple.Create(256, "/FitH null"), Tuple.Create(512, "/Fit"), Tuple.Create(1024, "/XYZ null null 1") })
+            foreach (Tuple<int, int, String> mode in new[] { Tuple.Create(0, 256, "/FitH null"), Tuple.Create(0, 512, "/Fit"), Tuple.Create(0, 1024, "/XYZ null null 1"), Tuple.Create(2, 512 | 2048, "/Fit") })
             {
-                String pdf = File.ReadAllText(Saved(Flags: mode.Item1), System.Text.Encoding.GetEncoding(28591));
-                Match action = Regex.Match(pdf, @"/OpenAction\s*\[\s*(\d+) 0 R\s*(.*?)\s*\]");
-                Assert.Equal(Regex.Match(pdf, @"/Kids\s*\[\s*(\d+) 0 R").Groups[1].Value, action.Groups[1].Value);
-                Assert.Equal(mode.Item2, Regex.Replace(action.Groups[2].Value, @"\s+", " "));
-                Assert.Equal(mode.Item1 == 512, pdf.Contains("/PageLayout/SinglePage") || pdf.Contains("/PageLayout /SinglePage"));
+                String catalog = Regex.Replace(Files.Run("qpdf", "--qdf --object-streams=disable \"" + Saved(PDFType: mode.Item1, Flags: mode.Item2) + "\" -"), @"\s+", " ");
+                Match action = Regex.Match(catalog, @"/OpenAction \[ (\d+) 0 R (.*?) \]");
+                Assert.Equal(Regex.Match(catalog, @"/Kids \[ (\d+) 0 R").Groups[1].Value, action.Groups[1].Value);
+                Assert.Equal(mode.Item3, action.Groups[2].Value);
+                Assert.Equal((mode.Item2 & 512) > 0, catalog.Contains("/PageLayout /SinglePage"));
+                Assert.Equal(mode.Item2 > 1024, catalog.Contains("/PageMode /UseThumbs"));
             }
-            Assert.Matches("/PageMode ?/UseThumbs", File.ReadAllText(Saved(Flags: 2048)));
         }
 
         [Fact]
