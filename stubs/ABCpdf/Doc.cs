@@ -197,18 +197,22 @@ namespace WebSupergoo.ABCpdf12
             MemoryStream ms = new MemoryStream();
             Pdf.Save(ms, false);
             byte[] data = ObjectSoup.Catalog.Restamp(ms.ToArray(), Pdf.Info.Producer);
-            String arguments = encryption == null ? null : encryption.Arguments();
+            String[] arguments = encryption == null ? null : encryption.Arguments();
             if (arguments != null)
             {
-                String input = System.IO.Path.GetTempFileName();
+                // qpdf reads the input and the passwords from a file, one argument a line, so no
+                // password needs quoting.
+                String input = System.IO.Path.GetTempFileName(), options = System.IO.Path.GetTempFileName();
                 try
                 {
                     File.WriteAllBytes(input, data);
-                    data = Tool.Convert(input, "qpdf", "\"{0}\" " + arguments + " \"{1}\"");
+                    File.WriteAllLines(options, new[] { input }.Concat(arguments));
+                    data = Tool.Convert(options, "qpdf", "\"@{0}\" \"{1}\"");
                 }
                 finally
                 {
                     File.Delete(input);
+                    File.Delete(options);
                 }
             }
             File.WriteAllBytes(Path, data);

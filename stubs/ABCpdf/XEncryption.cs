@@ -1,5 +1,6 @@
 // Stand-in for ABCpdf 12's encryption settings, handed to qpdf, which encrypts the saved file.
 using System;
+using System.Linq;
 
 namespace WebSupergoo.ABCpdf12
 {
@@ -22,14 +23,15 @@ namespace WebSupergoo.ABCpdf12
         }
 
         /// <summary>
-        /// The arguments with which qpdf encrypts a saved file; null when nothing is to be encrypted.
+        /// The arguments, one each, with which qpdf encrypts a saved file; null when nothing is to
+        /// be encrypted.
         /// </summary>
-        internal String Arguments()
+        internal String[] Arguments()
         {
             if (Type == 0 || method == CryptMethodType.Identity) return null;
-            return String.Format("--encrypt \"{0}\" \"{1}\" {2} --print={3} --assemble={4} --modify-other={5} --annotate={6} --form={7} --extract={8} --",
-                Password, OwnerPassword, Type == 4 ? "128 --use-aes=y" : "256", CanPrint ? (CanPrintHi ? "full" : "low") : "none",
-                Yes(CanAssemble), Yes(CanChange), Yes(CanEdit), Yes(CanFillForms), Yes(CanCopy && CanExtract));
+            String[] bits = Type == 4 ? new[] { "128", "--use-aes=y" } : new[] { "256" };
+            return new[] { "--encrypt", Password, OwnerPassword }.Concat(bits).Concat(new[] { "--print=" + (CanPrint ? (CanPrintHi ? "full" : "low") : "none"),
+                "--assemble=" + Yes(CanAssemble), "--modify-other=" + Yes(CanChange), "--annotate=" + Yes(CanEdit), "--form=" + Yes(CanFillForms), "--extract=" + Yes(CanCopy && CanExtract), "--" }).ToArray();
         }
 
         static String Yes(Boolean Allowed)

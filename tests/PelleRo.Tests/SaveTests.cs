@@ -37,9 +37,11 @@ namespace PelleRo.Tests
             Assert.Contains("extract for any purpose: allowed", Encryption(aes128, "user"));
             Assert.Contains("modify other: not allowed", Encryption(aes128, "user"));
 
-            String aes256 = Saved(Password: "AES256\tuser\towner\t1\t0\t0");
-            Assert.Contains("stream encryption method: AESv3", Encryption(aes256, "user"));
-            Assert.Contains("print high resolution: not allowed", Encryption(aes256, "user"));
+            // Passwords are taken as they are, braces and all.
+            String aes256 = Saved(Password: "AES256\t{0}\towner\t1\t0\t0");
+            Assert.Contains("Supplied password is user password", Encryption(aes256, "{0}"));
+            Assert.Contains("stream encryption method: AESv3", Encryption(aes256, "{0}"));
+            Assert.Contains("print high resolution: not allowed", Encryption(aes256, "{0}"));
 
             String plain = Saved(MetaData: "T\tS\tA\tK\tC\tP", Password: "AES128\tuser", PDFType: 2, Flags: 2);
             Assert.Contains("File is not encrypted", Encryption(plain, ""));
