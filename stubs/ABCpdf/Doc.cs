@@ -200,18 +200,15 @@ namespace WebSupergoo.ABCpdf12
             String[] arguments = encryption == null ? null : encryption.Arguments();
             if (arguments != null)
             {
-                // qpdf reads the input and the passwords from a file, one argument a line, so no
-                // password needs quoting.
-                String input = System.IO.Path.GetTempFileName(), options = System.IO.Path.GetTempFileName();
+                // qpdf reads the passwords from a file, one argument a line, so none needs quoting.
+                String options = System.IO.Path.GetTempFileName();
                 try
                 {
-                    File.WriteAllBytes(input, data);
-                    File.WriteAllLines(options, new[] { input }.Concat(arguments));
-                    data = Tool.Convert(options, "qpdf", "\"@{0}\" \"{1}\"");
+                    File.WriteAllLines(options, arguments);
+                    data = Tool.Convert(data, "qpdf", "\"{0}\" \"@" + options + "\" \"{1}\"");
                 }
                 finally
                 {
-                    File.Delete(input);
                     File.Delete(options);
                 }
             }
@@ -475,6 +472,23 @@ namespace WebSupergoo.ABCpdf12
             finally
             {
                 File.Delete(output);
+            }
+        }
+
+        /// <summary>
+        /// As Convert on a file, with Input written to a temporary file first.
+        /// </summary>
+        internal static byte[] Convert(byte[] Input, String Program, String Arguments)
+        {
+            String input = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(input, Input);
+                return Convert(input, Program, Arguments);
+            }
+            finally
+            {
+                File.Delete(input);
             }
         }
     }

@@ -141,16 +141,14 @@ namespace WebSupergoo.ABCpdf12
             PdfPage page = doc.CurrentPage;
             PdfItem crop = page.Elements["/CropBox"];
             page.CropBox = new PdfRectangle(new PdfSharp.Drawing.XPoint(doc.Rect.Left, doc.Rect.Bottom), new PdfSharp.Drawing.XPoint(doc.Rect.Right, doc.Rect.Top));
-            String input = Path.GetTempFileName();
             try
             {
-                File.WriteAllBytes(input, doc.Bytes());
+                byte[] data = doc.Bytes();
                 page = doc.CurrentPage;
-                return new Pnm(Tool.Convert(input, "gs", "-q -dNOPAUSE -dBATCH -dSAFER -dUseCropBox -dFirstPage=" + doc.PageNumber + " -dLastPage=" + doc.PageNumber + " -r" + Dpi + " -sDEVICE=" + Device + " -o \"{1}\" \"{0}\""));
+                return new Pnm(Tool.Convert(data, "gs", "-q -dNOPAUSE -dBATCH -dSAFER -dUseCropBox -dFirstPage=" + doc.PageNumber + " -dLastPage=" + doc.PageNumber + " -r" + Dpi + " -sDEVICE=" + Device + " -o \"{1}\" \"{0}\""));
             }
             finally
             {
-                File.Delete(input);
                 if (crop == null) page.Elements.Remove("/CropBox"); else page.Elements["/CropBox"] = crop;
             }
         }
