@@ -35,10 +35,9 @@ namespace PelleRo.Redaction
         {
             COperator op = (COperator)Content[Index];
             int length = Glyphs.Values.First().CodeLength;
-            CObject last = op.Operands[op.Operands.Count - 1];
             CArray array = new CArray();
             int glyph = 0;
-            foreach (CObject item in last is CArray ? (IEnumerable<CObject>)last : new[] { last })
+            foreach (CObject item in Shown(op))
             {
                 CString s = item as CString;
                 if (s == null)
@@ -76,6 +75,15 @@ namespace PelleRo.Redaction
                 tw.Operands.Add(op.Operands[0]);
                 Content.Insert(Index, tw);
             }
+        }
+
+        /// <summary>
+        /// What a text operator shows: its TJ array's strings and adjustments, or its one string.
+        /// </summary>
+        internal static IEnumerable<CObject> Shown(COperator Op)
+        {
+            CObject last = Op.Operands[Op.Operands.Count - 1];
+            return last is CArray ? (IEnumerable<CObject>)last : new[] { last };
         }
 
         /// <summary>

@@ -84,7 +84,7 @@ namespace PelleRo.Redaction
             foreach (COperator op in content.OfType<COperator>())
             {
                 if (op.Name == "Tf") font = ((CName)op.Operands[0]).Name;
-                else if ((op.Name == "Tj" || op.Name == "TJ" || op.Name == "'" || op.Name == "\"") && font != null && Draws(op)) used.Add(font);
+                else if (ShowsText(op) && font != null && Draws(op)) used.Add(font);
             }
 
             List<String> purged = fonts.Elements.Keys.Where(name => !used.Contains(name) && !kept.Contains(fonts.Elements.GetDictionary(name).Elements.GetName("/BaseFont").TrimStart('/'))).ToList();
@@ -102,7 +102,7 @@ namespace PelleRo.Redaction
                 COperator op = content[i] as COperator;
                 if (op == null) continue;
                 if (op.Name == "Tf") font = ((CName)op.Operands[0]).Name;
-                if (purged.Contains(font) && (op.Name == "Tf" || op.Name == "Tj" || op.Name == "TJ" || op.Name == "'" || op.Name == "\"")) removed.Add(i);
+                if (purged.Contains(font) && (op.Name == "Tf" || ShowsText(op))) removed.Add(i);
             }
             for (int i = removed.Count - 1; i >= 0; i--)
             {
@@ -111,10 +111,14 @@ namespace PelleRo.Redaction
             FineRedaction.WriteContent(Owner, content);
         }
 
+        static Boolean ShowsText(COperator Op)
+        {
+            return Op.Name == "Tj" || Op.Name == "TJ" || Op.Name == "'" || Op.Name == "\"";
+        }
+
         static Boolean Draws(COperator Op)
         {
-            CObject last = Op.Operands[Op.Operands.Count - 1];
-            return last is CArray ? ((CArray)last).OfType<CString>().Any(s => s.Value.Length > 0) : ((CString)last).Value.Length > 0;
+            return FineRedaction.Shown(Op).OfType<CString>().Any(s => s.Value.Length > 0);
         }
     }
 }
