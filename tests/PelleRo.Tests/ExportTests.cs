@@ -31,9 +31,9 @@ namespace PelleRo.Tests
             return new Bitmap(new MemoryStream(File.ReadAllBytes(png + ".png")));
         }
 
-        static String TwoPages()
+        public static String TwoPages()
         {
-            return Files.Pdf(Files.Temp("two.pdf"), new[] { Tuple.Create(612.0, 792.0, 0, Files.Line("Page one")), Tuple.Create(612.0, 792.0, 0, Files.Line("Page two")) });
+            return Files.Numbered(Files.Temp("two.pdf"), 2);
         }
 
         [Fact]

@@ -8,15 +8,10 @@ namespace PelleRo.Tests
 {
     public class SaveTests
     {
-        static String TwoPages()
-        {
-            return Files.Numbered(Files.Temp("two.pdf"), 2);
-        }
-
         static String Saved(String MetaData = "", String Password = "", int PDFType = 0, int Flags = 0)
         {
             String dest = Files.Temp("saved.pdf");
-            Assert.Equal(2, ExportTests.Export(TwoPages(), dest, MetaData: MetaData, Password: Password, PDFType: PDFType, Flags: Flags));
+            Assert.Equal(2, ExportTests.Export(ExportTests.TwoPages(), dest, MetaData: MetaData, Password: Password, PDFType: PDFType, Flags: Flags));
             return dest;
         }
 
