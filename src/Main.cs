@@ -138,9 +138,11 @@ namespace PelleRo
                 doc.Save(PDFDestFile);
             }
 
-            // Unlike the XPS path, a bitmap file is always written here, even when BMPFile is
-            // empty.
-            ConvertCreateBMP(doc, BMPFile, Filter, Resolution);
+            // As in the XPS path, the bitmap file is only written when BMPFile is given.
+            if (BMPFile.Length > 0)
+            {
+                ConvertCreateBMP(doc, BMPFile, Filter, Resolution);
+            }
 
             doc.Clear();
             doc.Dispose();

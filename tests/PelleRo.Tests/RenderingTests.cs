@@ -61,13 +61,16 @@ namespace PelleRo.Tests
         [Fact]
         public unsafe void PostScriptToBMPAlsoWritesTheDestinationPDF()
         {
-            String ps = Files.Temp("two.ps"), dest = Files.Temp("dest.pdf"), bmp = Files.Temp("ps.bin");
+            String ps = Files.Temp("two.ps"), dest = Files.Temp("dest.pdf"), bmp = Files.Temp("ps.bin"), only = Files.Temp("only.pdf");
             File.WriteAllText(ps, "%!PS\n/Helvetica findfont 12 scalefont setfont\n72 700 moveto (PostScript one) show showpage\n72 700 moveto (PostScript two) show showpage\n");
-            fixed (byte* s = Files.Bytes(ps), d = Files.Bytes(dest), b = Files.Bytes(bmp), none = Files.Bytes(""))
+            fixed (byte* s = Files.Bytes(ps), d = Files.Bytes(dest), b = Files.Bytes(bmp), o = Files.Bytes(only), none = Files.Bytes(""))
             {
                 Assert.Equal(2, PelleRo.Main.ConvertPDFToBMP(s, d, b, none, none, 100, (byte)'@', (byte)'@', true));
+                // Without a bitmap file, only the destination PDF is written.
+                Assert.Equal(2, PelleRo.Main.ConvertPDFToBMP(d, o, none, none, none, 100, (byte)'@', (byte)'@', false));
             }
             Assert.Equal(new[] { "PostScript one", "PostScript two" }, Files.PageTexts(dest));
+            Assert.Equal(Files.PageTexts(dest), Files.PageTexts(only));
             Assert.Equal(2, Records(bmp).Count);
         }
 
