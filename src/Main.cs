@@ -66,8 +66,12 @@ namespace PelleRo
             
             Doc doc = new Doc();
             doc.Read(XPSFile, XROptions);
-            // Returning here skips Clear and Dispose, so the document is left for the finalizer.
-            if (doc.PageCount == 0) return 0;
+            if (doc.PageCount == 0)
+            {
+                doc.Clear();
+                doc.Dispose();
+                return 0;
+            }
 
             // The count is taken before ParseReduce runs, so the caller gets the page count of the
             // source as it was read.
@@ -120,7 +124,12 @@ namespace PelleRo
 
             Doc doc = new Doc();
             doc.Read(PDFSourceFile, XROptions);
-            if (doc.PageCount == 0) return 0;
+            if (doc.PageCount == 0)
+            {
+                doc.Clear();
+                doc.Dispose();
+                return 0;
+            }
 
             int PageCount = doc.PageCount;
 
@@ -302,7 +311,12 @@ namespace PelleRo
 
             Doc doc = new Doc();
             doc.Read(PDFSourceFile, XROptions);
-            if (doc.PageCount == 0) return 0;
+            if (doc.PageCount == 0)
+            {
+                doc.Clear();
+                doc.Dispose();
+                return 0;
+            }
 
             int PageCount = doc.PageCount;
 
@@ -422,7 +436,12 @@ namespace PelleRo
 
             // The later steps are applied in this order: images, then header, then watermark, so
             // each one is drawn over the ones before it.
-            if (doc.PageCount == 0) return 0;
+            if (doc.PageCount == 0)
+            {
+                doc.Clear();
+                doc.Dispose();
+                return 0;
+            }
 
             if (ImageFile.Length > 0)
             {
@@ -566,7 +585,12 @@ namespace PelleRo
 
             doc.Read(PDFFile, XROptions);
             // A page number past the end gives IntPtr.Zero, and so does a PDF with no pages.
-            if (doc.PageCount == 0 || Page > doc.PageCount) return IntPtr.Zero;
+            if (doc.PageCount == 0 || Page > doc.PageCount)
+            {
+                doc.Clear();
+                doc.Dispose();
+                return IntPtr.Zero;
+            }
 
             doc.Rendering.DotsPerInch = Resolution;
             doc.Rendering.ColorSpace = XRendering.ColorSpaceType.Rgb;
