@@ -177,23 +177,22 @@ namespace PelleRo
             doc.Rendering.UseEmbeddedHalftone = true;
             doc.Rendering.DefaultHalftone = FilterParameters;
 
-            FileStream f = File.Create(BMPFile);
-
-            for (int page = 1; page <= doc.PageCount; page++)
+            using (FileStream f = File.Create(BMPFile))
             {
-                doc.PageNumber = page;
-                // The rect is reset to the crop box on every page so that each page renders at its
-                // own visible size.
-                doc.Rect.String = doc.CropBox.String;
-                byte[] bytes = doc.Rendering.GetData("bitmap.bmp");
-                byte[] lenBytes = BitConverter.GetBytes(bytes.Length);
-                byte[] numBytes = BitConverter.GetBytes(page);
-                f.Write(lenBytes, 0, lenBytes.Length);
-                f.Write(numBytes, 0, numBytes.Length);
-                f.Write(bytes, 0, bytes.Length);
+                for (int page = 1; page <= doc.PageCount; page++)
+                {
+                    doc.PageNumber = page;
+                    // The rect is reset to the crop box on every page so that each page renders at its
+                    // own visible size.
+                    doc.Rect.String = doc.CropBox.String;
+                    byte[] bytes = doc.Rendering.GetData("bitmap.bmp");
+                    byte[] lenBytes = BitConverter.GetBytes(bytes.Length);
+                    byte[] numBytes = BitConverter.GetBytes(page);
+                    f.Write(lenBytes, 0, lenBytes.Length);
+                    f.Write(numBytes, 0, numBytes.Length);
+                    f.Write(bytes, 0, bytes.Length);
+                }
             }
-
-            f.Close();
         }
 
         /// <summary>
@@ -265,6 +264,7 @@ namespace PelleRo
 
                 MemoryStream msBmp = new MemoryStream();
                 doc.Rendering.Save("bitmap.bmp", msBmp);
+                msBmp.Position = 0;
 
                 Bitmap bitmap = new Bitmap(msBmp);
                 ImageProcessing.Convert8BitTo1Bit(ref bitmap, Threshold);
