@@ -77,14 +77,15 @@ namespace PelleRo.SaveProc
             {
                 try
                 {
-                    var po = new PdfConformityOperation();
-                    PdfConformance c = default(PdfConformance);
-                    // Values outside 1..5 keep the enum's default.
-                    if (PDFType >= 1 && PDFType <= 5)
-                        c = (PdfConformance)PDFType;
-                    po.Conformance = c;
-                    po.Save(doc, File);
-                    po.Dispose();
+                    using (var po = new PdfConformityOperation())
+                    {
+                        PdfConformance c = default(PdfConformance);
+                        // Values outside 1..5 keep the enum's default.
+                        if (PDFType >= 1 && PDFType <= 5)
+                            c = (PdfConformance)PDFType;
+                        po.Conformance = c;
+                        po.Save(doc, File);
+                    }
                 }
                 catch
                 {
