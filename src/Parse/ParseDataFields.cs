@@ -325,12 +325,12 @@ namespace PelleRo.Parse
                                 {
                                     if (PrevContent.Length != 0 && PrevContent != PrefixDataString)
                                     {
-                                        AddDataField("@F599@", charfragments, VisiblePrefixStartPos, VisiblePrefixEndPos, Page);
+                                        AddDataField(FieldStart + "F599" + FieldEnd, charfragments, VisiblePrefixStartPos, VisiblePrefixEndPos, Page);
                                     }
                                 }
                                 else
                                 {
-                                    AddDataField("@F299@", charfragments, VisiblePrefixStartPos, VisiblePrefixEndPos, Page);
+                                    AddDataField(FieldStart + "F299" + FieldEnd, charfragments, VisiblePrefixStartPos, VisiblePrefixEndPos, Page);
                                 }
 
                                 ContentFieldCounter++;
@@ -373,7 +373,7 @@ namespace PelleRo.Parse
                     String PrefixDataField = (FieldStart + "F") + fieldID + " " + dataString2 + FieldEnd;
                     if (PrevContent.Length != 0 && PrevContent != dataString2)
                     {
-                        AddDataField("@F599@", charfragments, VisiblePrefixStartPos, VisiblePrefixEndPos, Page);
+                        AddDataField(FieldStart + "F599" + FieldEnd, charfragments, VisiblePrefixStartPos, VisiblePrefixEndPos, Page);
                     }
                     PrevContent = dataString2;
                     AddDataField(PrefixDataField, charfragments, VisiblePrefixStartPos, VisiblePrefixEndPos, Page);
