@@ -182,8 +182,8 @@ namespace PelleRo
                 for (int page = 1; page <= doc.PageCount; page++)
                 {
                     doc.PageNumber = page;
-                    // The rect is reset to the crop box on every page so that each page renders at its
-                    // own visible size.
+                    // The rect is reset to the crop box on every page so that each page renders at
+                    // its own visible size.
                     doc.Rect.String = doc.CropBox.String;
                     byte[] bytes = doc.Rendering.GetData("bitmap.bmp");
                     byte[] lenBytes = BitConverter.GetBytes(bytes.Length);
